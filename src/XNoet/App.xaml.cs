@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace XNoet
+{
+    public partial class App : Application
+    {
+    }
+
+}
