@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace XNoet
+namespace XNote
 {
     public partial class App : Application
     {
