@@ -107,7 +107,9 @@ namespace XNote
             string targetLang = (PostTranslational.SelectedItem as ComboBoxItem)?.Tag.ToString() ?? "zh";
             const string accessKeyId = "<Your accesskey id>";
             const string accessKeySecret = "<Your accesskey srcret> ";
-            const string host = "http://mt.cn-hangzhou.aliyuncs.com/api/translate/web/general";
+            // XNOTE_TRANSLATE_URL, when set, points the request at another address, such as a local
+            // stand-in for the service.
+            string host = Environment.GetEnvironmentVariable("XNOTE_TRANSLATE_URL") ?? "http://mt.cn-hangzhou.aliyuncs.com/api/translate/web/general";
             // RFC 1123 format in invariant culture; the same string goes into both the signature
             // and the Date header.
             string date = DateTime.UtcNow.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
