@@ -119,7 +119,7 @@ namespace XNote
                 ""FormatType"": ""text"",
                 ""SourceLanguage"": ""{sourceLang}"",
                 ""TargetLanguage"": ""{targetLang}"",
-                ""SourceText"": ""{Uri.EscapeDataString(text)}"",
+                ""SourceText"": ""{JsonEncodedText.Encode(text)}"",
                 ""Scene"": ""general""
             }}";
 

@@ -42,7 +42,7 @@ app.MapPost("/api/translate/web/general", async (HttpRequest request) =>
 
     using var json = JsonDocument.Parse(body);
     string targetLanguage = json.RootElement.GetProperty("TargetLanguage").GetString();
-    string sourceText = Uri.UnescapeDataString(json.RootElement.GetProperty("SourceText").GetString());
+    string sourceText = json.RootElement.GetProperty("SourceText").GetString();
     return Results.Json(new { Data = new { Translated = $"[{targetLanguage}] {sourceText}" } }, jsonOptions);
 });
 
