@@ -45,23 +45,23 @@ namespace XNote
         {
             foreach (var language in _languages)
             {
-                Before_Translation.Items.Add(new ComboBoxItem
+                SourceLanguageComboBox.Items.Add(new ComboBoxItem
                 {
                     Content = language.Key,
                     Tag = language.Value
                 });
 
-                PostTranslational.Items.Add(new ComboBoxItem
+                TargetLanguageComboBox.Items.Add(new ComboBoxItem
                 {
                     Content = language.Key,
                     Tag = language.Value
                 });
             }
 
-            Before_Translation.SelectedIndex = 0;
+            SourceLanguageComboBox.SelectedIndex = 0;
             // Index 1 follows the dictionary insertion order, so the target starts as Chinese
             // while the source starts as automatic.
-            PostTranslational.SelectedIndex = 1;
+            TargetLanguageComboBox.SelectedIndex = 1;
         }
 
         private void TopmostButton_Click(object sender, RoutedEventArgs e)
@@ -103,8 +103,8 @@ namespace XNote
         {
             // A missing selection falls back to automatic detection for the source and Chinese for
             // the target.
-            string sourceLang = (Before_Translation.SelectedItem as ComboBoxItem)?.Tag.ToString() ?? "auto";
-            string targetLang = (PostTranslational.SelectedItem as ComboBoxItem)?.Tag.ToString() ?? "zh";
+            string sourceLang = (SourceLanguageComboBox.SelectedItem as ComboBoxItem)?.Tag.ToString() ?? "auto";
+            string targetLang = (TargetLanguageComboBox.SelectedItem as ComboBoxItem)?.Tag.ToString() ?? "zh";
             const string accessKeyId = "<Your accesskey id>";
             const string accessKeySecret = "<Your accesskey srcret> ";
             // XNOTE_TRANSLATE_URL, when set, points the request at another address, such as a local
